@@ -62,11 +62,14 @@ internal static class EmoteWheel
     // The favourites page first when it has any, then the pages in the player's lineup.
     private static void Rebuild()
     {
+        // The open page stays open when the favourites page comes or goes before it.
+        string? open = _pages.Count > 0 ? _pages[_page % _pages.Count].Page : null;
         var problems = new List<string>();
         _pages = EmoteRules.Arrange(Emotes.Entries.Select(entry => entry.Definition).ToList(), Lineup(), problems);
         foreach (string problem in problems) { Plugin.Logger.ErrorOnce("ForgeEmote: " + problem + "."); }
         var favourites = EmoteRules.FavouritePage(Kept, Recent, id => Emotes.Find(id) != null);
         if (favourites.Count > 0) { _pages.Insert(0, ("favourites", favourites.Select(id => Emotes.Find(id)!.Definition).ToList())); }
+        _page = Math.Max(0, _pages.FindIndex(page => page.Page == open));
         Show();
     }
 
