@@ -250,13 +250,14 @@ public static class Lobby
     {
         _pose = "";
         Send("hello", Players.Local!.PlayerName);
-        SendPose();
         foreach (NetChannel channel in Net.Channels.Values)
         {
             Send("open", channel.Id);
             foreach ((string name, NetSlot slot) in channel.Slots) if (slot.Mine != null) SendSlot(channel, name, slot);
-            foreach ((string name, NetManifest manifest) in channel.Manifests) SendList(channel, name, manifest.Mine);
         }
+        SendPose();
+        foreach (NetChannel channel in Net.Channels.Values)
+            foreach ((string name, NetManifest manifest) in channel.Manifests) SendList(channel, name, manifest.Mine);
     }
 
     private static void SendPose()
@@ -295,7 +296,6 @@ public static class Lobby
             if (Peers.ContainsKey(from) || from == Self) return;
             var agent = new PlayerAgent { PlayerName = f[2], Owner = { Lookup = from } };
             Peers.Add(from, new Peer { Agent = agent, Via = link, Joined = Time.time });
-            PlayerManager.PlayerAgentsInLevel!.Add(agent);
             Console.WriteLine("player " + agent.PlayerName + " joined");
             Announce();
             return;
@@ -307,6 +307,8 @@ public static class Lobby
             float At(int i) => float.Parse(f[i], CultureInfo.InvariantCulture);
             peer.Agent.Position = new Vector3(At(2), At(3), At(4));
             peer.Agent.DimensionIndex = int.Parse(f[5]);
+            // The agent spawns in the level with its first pose, after its player is known.
+            if (!PlayerManager.PlayerAgentsInLevel!.Contains(peer.Agent)) PlayerManager.PlayerAgentsInLevel.Add(peer.Agent);
             Players.SetMotion(peer.Agent, Enum.Parse<PlayerMotion>(f[6]));
             return;
         }

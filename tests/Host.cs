@@ -42,6 +42,23 @@ internal sealed class Host
         return output;
     }
 
+    // Players on this machine: the first host listens and the others join it, each with its own
+    // script; returns what each printed.
+    internal static string[] Meet(params (Host Host, string Script, string Args)[] players)
+    {
+        var listener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        listener.Start();
+        int port = ((System.Net.IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        var processes = players.Select((player, i) =>
+        {
+            var process = player.Host.Start(player.Script, player.Args + " --lookup " + (i + 1) + (i == 0 ? " --listen " : " --join 127.0.0.1:") + port);
+            // The first line shows the host is listening or has joined.
+            return (process, First: process.StandardOutput.ReadLine() + "\n");
+        }).ToList();
+        return processes.Select(p => p.First + Output(p.process)).ToArray();
+    }
+
     // Commands are separated by "; ".
     internal string Run(string script, string args = "") => Output(Start(script, args));
 

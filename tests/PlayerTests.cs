@@ -3,10 +3,10 @@ namespace ForgeEmote.Tests;
 // The single player's jobs, run through the host as a player runs them.
 public class PlayerTests
 {
-    private static string Item(string id, string extra = "") =>
+    internal static string Item(string id, string extra = "") =>
         "{\"Id\":\"" + id + "\",\"Name\":\"n\",\"Page\":\"p\",\"Clip\":\"c.clip\"" + extra + "}";
 
-    private static (string, string)[] Pack(params string[] items) =>
+    internal static (string, string)[] Pack(params string[] items) =>
         new[] { ("packs/x/a.json", "[" + string.Join(",", items) + "]"), ("packs/x/c.clip", "1") };
 
     [Fact]
