@@ -43,8 +43,10 @@ public class PairTests
     [Fact]
     public void PlayingTheSameActionNearbyAnswersAndAnInterruptionEndsBoth()
     {
-        var output = Meet("wait 1; play clasp; wait 1.5; motion jump; wait 1", "move 0 0 1.4; wait 1.5; play clasp; wait 1.5; state");
-        Assert.Contains("warp Bob to 0.00,0.00,1.20", output[1]);
+        // Ann stands half a metre up, where the meeting spot cannot be placed on the floor, so Bob only turns.
+        var output = Meet("move 0 0.5 0; wait 1; play clasp; wait 1.5; motion jump; wait 1", "move 0 0 1.3; wait 1.5; play clasp; wait 1.5; state");
+        Assert.Contains("face Bob towards 0.00,0.50,0.00", output[1]);
+        Assert.DoesNotContain("warp", output[1]);
         Assert.Contains("face Ann towards", output[0]);
         Assert.Contains("body Bob stops clasp.clip", output[1]);
         Assert.StartsWith("idle", Host.States(output[1])[0]);
