@@ -268,7 +268,7 @@ public static class Lobby
                       + '\t' + local.DimensionIndex + '\t' + Players.Motion(local);
         if (pose == _pose) return;
         _pose = pose;
-        Send(("pose\t" + pose).Split('\t'));
+        Write(Self + "\tpose\t" + pose, null);
     }
 
     public static void Poll()

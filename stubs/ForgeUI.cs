@@ -19,11 +19,12 @@ public sealed class InputLease : IDisposable
     // Keys are InputAction names or the names of plain keys.
     public static readonly HashSet<string> Pressed = new();
     public static readonly Dictionary<InputAction, float> Axes = new();
-    private readonly List<InputAction> _blocked = new();
 
     public static InputLease Take(string owner) => new();
-    public void Block(params InputAction[] actions) => _blocked.AddRange(actions);
-    public void Dispose() => _blocked.Clear();
+
+    // The game's own use of the input is not stood in for, so there is nothing to block.
+    public void Block(params InputAction[] actions) { }
+    public void Dispose() { }
     public static bool Down(InputAction action) => Pressed.Contains(action.ToString());
     public static bool Down(string key) => Pressed.Contains(key);
     public static float Axis(InputAction action) => Axes.GetValueOrDefault(action);
