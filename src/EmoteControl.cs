@@ -102,11 +102,10 @@ public static class EmoteControl
     // Which gestures the local player can answer, space-joined.
     public static string Highlight()
     {
-        // Despite the name, this is the local player.
-        var partner = Players.Local;
-        if (partner is null) return "refused: no local player";
+        var local = Players.Local;
+        if (local is null) return "refused: no local player";
 
-        var answers = EmoteRunner.Answers(partner);
+        var answers = EmoteRunner.Answers(local);
         return answers.Count == 0 ? "highlight none" : "highlight " + string.Join(" ", answers);
     }
 }
