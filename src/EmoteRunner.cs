@@ -304,9 +304,9 @@ internal static partial class EmoteRunner
         // The meeting spot is 1.2 m from the other player along the line between them. A warp
         // happens only if that spot is within 0.6 m of the local player and snaps to ground within
         // 0.4 m.
-        Vector3 spot = other.Position + axis * 1.2f;
+        Vector3 spot = other.Position + axis * EmotePair.Gap;
         Vector3 placed = default;
-        if (Vector3.Distance(spot, local.Position) <= 0.6f && Level.TrySnap(spot, 0.4f, ref placed) &&
+        if (Vector3.Distance(spot, local.Position) <= EmotePair.MaxStep && Level.TrySnap(spot, 0.4f, ref placed) &&
             !Level.Blocked(local.Position, placed) &&
             Players.Warp(local, local.DimensionIndex, placed, -axis, WarpMode.Clear).Accepted)
         {
