@@ -11,7 +11,7 @@ namespace ForgeEmote;
 internal static class EmoteFile
 {
     /// <summary>
-    /// Every key an item may carry. Any other key refuses the whole file through OnlyKnown at 43,
+    /// Every key an item may carry. Any other key refuses the whole file through OnlyKnown,
     /// so a new EmoteDefinition field must be added here as well.
     /// </summary>
     private static readonly string[] Fields =
@@ -54,7 +54,7 @@ internal static class EmoteFile
             bool gesture = page == "gesture";
             bool dance = page == "dance";
             // The defaults depend on the page: tactical gives left-arm, dance gives full, anything
-            // else gives upper. Any other text is refused by Validate at 83, not here.
+            // else gives upper. Any other text is refused by Validate, not here.
             string body = Text(v, at, "Body", tactical ? "left-arm" : dance ? "full" : "upper");
             string id = Text(v, at, "Id", null);
             string view = Text(v, at, "View", dance ? "third-person" : "first-person");
