@@ -268,7 +268,7 @@ public static class Lobby
                       + '\t' + local.DimensionIndex + '\t' + Players.Motion(local);
         if (pose == _pose) return;
         _pose = pose;
-        Write(Self + "\tpose\t" + pose, null);
+        Send("pose", pose);
     }
 
     public static void Poll()
