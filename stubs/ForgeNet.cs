@@ -187,7 +187,6 @@ public static class Lobby
     internal static readonly double Epoch = (Time.Started - DateTime.UnixEpoch).TotalSeconds;
     private static readonly List<Link> Links = new();
     private static readonly ConcurrentQueue<(Link Link, string? Line)> Inbox = new();
-    private static readonly ConcurrentQueue<Link> Arrived = new();
     private static readonly Dictionary<ulong, Peer> Peers = new();
     private static bool _hub;
     private static string _pose = "";
@@ -197,7 +196,7 @@ public static class Lobby
         _hub = true;
         var listener = new TcpListener(System.Net.IPAddress.Loopback, port);
         listener.Start();
-        new Thread(() => { while (true) Arrived.Enqueue(Adopt(listener.AcceptTcpClient())); }) { IsBackground = true }.Start();
+        new Thread(() => { while (true) Adopt(listener.AcceptTcpClient()); }) { IsBackground = true }.Start();
     }
 
     public static void Join(string host, int port)
@@ -273,10 +272,11 @@ public static class Lobby
 
     public static void Poll()
     {
-        while (Arrived.TryDequeue(out Link? link)) Links.Add(link);
         while (Inbox.TryDequeue(out var item))
         {
             if (item.Line == null) { Close(item.Link); continue; }
+            // An accepted link is written to from its first line on, so the answer to its hello reaches it.
+            if (!Links.Contains(item.Link)) Links.Add(item.Link);
             if (_hub) Write(item.Line, item.Link);
             Handle(item.Link, item.Line.Split('\t'));
         }
